@@ -37,6 +37,7 @@ namespace Updater
         public List<string> HasUpdates { get; private set; }
         public bool NeedRestart { get; private set; }
         public static bool AutoUpdate { get; set; }
+        public static string UpdateUrl { get; set; } = "https://updates.example/install/";
 
         private string UpdatesDir;
         private string HomeDir;
@@ -215,7 +216,7 @@ namespace Updater
 
                 Trace("download file " + f);
 
-                var response = installClient.GetAsync("https://updates.example/install/files/" + f.Replace('\\', '/'), token);
+                var response = installClient.GetAsync(UpdateUrl + "files/" + f.Replace('\\', '/'), token);
                 if (response.Result.StatusCode == System.Net.HttpStatusCode.OK)
                 {
                     var content = response.Result.Content.ReadAsByteArrayAsync().Result;
@@ -379,7 +380,7 @@ namespace Updater
         }
         private Dictionary<string, Tuple<string, Version>> GetListFromServer(CancellationToken token)
         {
-            var response = installClient.GetAsync("https://updates.example/install/" + filehash, token);
+            var response = installClient.GetAsync(UpdateUrl + filehash, token);
             var liststr = response.Result.Content.ReadAsStringAsync().Result.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             return liststr.Select(n => n.Split(';')).Where(n => n.Length > 1).ToDictionary(n => n[1], n => new Tuple<string, Version>(n[0], Version.Parse(n[2])));
         }
