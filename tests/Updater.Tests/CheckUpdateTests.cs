@@ -57,8 +57,9 @@ public class CheckUpdateTests : IDisposable
 
     private string Write(string name, string text)
     {
-        File.WriteAllText(Place(name), text);
-        return Place(name);
+        var path = Place(name);
+        File.WriteAllText(path, text);
+        return path;
     }
 
     // Copies a DLL of the test's own folder, which carries a real file version.
