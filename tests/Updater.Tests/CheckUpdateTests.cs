@@ -159,7 +159,7 @@ public class CheckUpdateTests : IDisposable
     }
 
     [Fact]
-    public void StartCheckerRaisesTheEventUntilCancel()
+    public void StartCheckerRaisesTheEventByItself()
     {
         Write("server/install/files/missing.dll", "missing");
         var updater = Serve(Listed("missing.dll", "0.0.0.0"));
