@@ -93,7 +93,7 @@ namespace Updater
         {
             try
             {
-                if (HasUpdates?.Any() != true)
+                if (AutoUpdate || HasUpdates?.Any() != true)
                 {
                     var fromserver = GetListFromServer(token);
                     HasUpdates = this.CompareHashes(fromserver);

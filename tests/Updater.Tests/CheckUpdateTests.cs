@@ -138,6 +138,11 @@ public class CheckUpdateTests : IDisposable
         var log = File.ReadAllText(Path.Combine(updates, "log.txt"));
         Assert.Contains("skip file outside of updates folder: ../outside.bin", log);
         Assert.Contains("install update: " + Path.Combine(root, "home", "changed.dll"), log);
+
+        await updater.CheckOnce(CancellationToken.None);
+
+        var downloads = File.ReadAllLines(Path.Combine(updates, "log.txt")).Where(l => l.EndsWith("download file changed.dll"));
+        Assert.Single(downloads);
     }
 
     [Fact]
