@@ -120,7 +120,7 @@ namespace Updater
             LocalFilesHash = new Dictionary<string, string>(50, StringComparer.OrdinalIgnoreCase);
             LocalFilesVer = new Dictionary<string, Version>(50, StringComparer.OrdinalIgnoreCase);
 
-            using (var md5 = SHA256.Create())
+            using (var sha256 = SHA256.Create())
             {
                 var files = Directory.GetFileSystemEntries(HomeDir, "*", SearchOption.AllDirectories);
 
@@ -142,7 +142,7 @@ namespace Updater
                     {
                         if (UpdFilter == null || UpdFilter.Contains(filename))
                         {
-                            string strhash = GetFileHash(f, md5);
+                            string strhash = GetFileHash(f, sha256);
                             this.LocalFilesHash.Add(filename, strhash);
                             var ver = GetFileVer(f);
                             this.LocalFilesVer.Add(filename, ver);
@@ -157,11 +157,11 @@ namespace Updater
             return Task.Run(() => GetAndCompare(token), token);
         }
 
-        private string GetFileHash(string f, SHA256 md5)
+        private string GetFileHash(string f, SHA256 sha256)
         {
             using (var stream = File.OpenRead(f))
             {
-                var bhash = md5.ComputeHash(stream);
+                var bhash = sha256.ComputeHash(stream);
                 return HashToStr(bhash);
             }
         }
@@ -223,9 +223,9 @@ namespace Updater
                     try
                     {
                         File.WriteAllBytes(filename, content);
-                        using (var md5 = SHA256.Create())
+                        using (var sha256 = SHA256.Create())
                         {
-                            var bhash = md5.ComputeHash(content);
+                            var bhash = sha256.ComputeHash(content);
                             LocalFilesHash[f] = HashToStr(bhash);
                             this.LocalFilesVer[f] = this.GetFileVer(filename);
                         }
