@@ -311,8 +311,8 @@ namespace Updater
             {
                 try
                 {
-                    var oldname = fi.FullName.Substring(UpdatesDir.Length + 1);
-                    var filename = System.IO.Path.Combine(HomeDir, oldname);
+                    var relativeName = fi.FullName.Substring(UpdatesDir.Length + 1);
+                    var filename = System.IO.Path.Combine(HomeDir, relativeName);
 
                     if (!this.FileVersionIsUpOrEq(filename, fi.FullName))
                         continue;
