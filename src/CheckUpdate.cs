@@ -375,7 +375,7 @@ namespace Updater
             Version verOld = new Version(fvOld.FileVersion);
             Version verNew = new Version(fvNew.FileVersion);
             var ret = verOld <= verNew;
-            Trace((ret ? "Update " : "Skip update ") + oldFile + ": " + fvOld.FileVersion.ToString() + " -> " + fvNew.FileVersion.ToString());
+            Trace((ret ? "Update " : "Skip update ") + oldFile + ": " + fvOld.FileVersion + " -> " + fvNew.FileVersion);
             return ret;
         }
         private Dictionary<string, Tuple<string, Version>> GetListFromServer(CancellationToken token)
